@@ -49,7 +49,7 @@ namespace Pridelio.Licensing
 
             p = pkt.GetType((int)RawPacket.PktDefines.PktDefGenericType_Tag);
             if (p != null)
-                tag = ObjectSerializer.BinaryFromByteArray(p.Data);
+                tag = ServerClientCommon.BinarySerialization.Deserialize(p.Data);
 
             switch (cmd)
             {
@@ -134,7 +134,7 @@ namespace Pridelio.Licensing
 
                     p = pkt.GetType((int)RawPacket.PktDefines.PktDefGenericType_License);
                     if (p != null)
-                        lic = (License)ObjectSerializer.BinaryFromByteArray(p.Data);
+                        lic = (License)ServerClientCommon.BinarySerialization.Deserialize(p.Data);
 
                     if (LicenseResult != null)
                         LicenseResult(cmd, SWID, lic, reply, tag);
@@ -167,7 +167,7 @@ namespace Pridelio.Licensing
             pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_SWID, SWID));
             if (tag != null)
             {
-                byte[] buff = ObjectSerializer.BinaryToByteArray(tag);
+                byte[] buff = ServerClientCommon.BinarySerialization.Serialize(tag);
                 pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_Tag, buff, 0, buff.Length));
             }
 
@@ -180,7 +180,7 @@ namespace Pridelio.Licensing
             pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_Action, (int)ServerClientCommon.Command.ListSWIDs));
             if (tag != null)
             {
-                byte[] buff = ObjectSerializer.BinaryToByteArray(tag);
+                byte[] buff = ServerClientCommon.BinarySerialization.Serialize(tag);
                 pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_Tag, buff, 0, buff.Length));
             }
 
@@ -194,7 +194,7 @@ namespace Pridelio.Licensing
             pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_SWID, SWID));
             if (tag != null)
             {
-                byte[] buff = ObjectSerializer.BinaryToByteArray(tag);
+                byte[] buff = ServerClientCommon.BinarySerialization.Serialize(tag);
                 pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_Tag, buff, 0, buff.Length));
             }
 
@@ -208,7 +208,7 @@ namespace Pridelio.Licensing
             pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_SWID, SWID));
             if (tag != null)
             {
-                byte[] buff = ObjectSerializer.BinaryToByteArray(tag);
+                byte[] buff = ServerClientCommon.BinarySerialization.Serialize(tag);
                 pkt.Add(new RawPacket.Property((int)RawPacket.PktDefines.PktDefGenericType_Tag, buff, 0, buff.Length));
             }
 

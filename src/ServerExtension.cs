@@ -531,7 +531,7 @@ namespace Pridelio.Licensing
         {
             // Packet layout: property 0 holds the Command, 1 the SWID, 5 optional caller data that
             // is echoed back unchanged.
-            RawPacket packet = new RawPacket(data);
+            RawPacket.RawPacket packet = new RawPacket.RawPacket(data);
 
             RawPacket.Property prop;
             
@@ -745,7 +745,7 @@ namespace Pridelio.Licensing
                 res = swid + ":" + usedLicenses + ":" + allowedUsers;
             }
 
-            RawPacket res1 = new RawPacket();
+            RawPacket.RawPacket res1 = new RawPacket.RawPacket();
             // Property 0 is set to 3, which is Command.QueryLicenseCount in the enum's order.
             res1.Add(new RawPacket.Property(0, 3));
             res1.Add(new RawPacket.Property(2, res));
@@ -753,7 +753,7 @@ namespace Pridelio.Licensing
             if (obj != null)
             {
                 // Byte arrays are sent as they are; any other object is serialised first.
-                byte[] data = obj as byte[] ?? ObjectSerializer.ToBytes(obj);
+                byte[] data = obj as byte[] ?? BinarySerialization.Serialize(obj);
 
                 res1.Add(new RawPacket.Property(5, data, 0, data.Length));
             }
@@ -983,7 +983,7 @@ namespace Pridelio.Licensing
                 response = response.Trim(new char[] { '|' });
             }
             
-            RawPacket p = new RawPacket();
+            RawPacket.RawPacket p = new RawPacket.RawPacket();
             // The reply carries the text in property 2 instead of the SWID property that
             // SendResult uses.
             p.Add(new RawPacket.Property(0, (int)Command.ListSWIDs));
@@ -991,7 +991,7 @@ namespace Pridelio.Licensing
             
             if (core != null)
             {
-                byte[] data = core as byte[] ?? ObjectSerializer.ToBytes(core);
+                byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
 
                 p.Add(new RawPacket.Property(5, data, 0, data.Length));
             }
@@ -1014,7 +1014,7 @@ namespace Pridelio.Licensing
         private void SendResult(IClient client, string swid, License license,
             Command command, Result result, object core)
         {
-            RawPacket packet = new RawPacket();
+            RawPacket.RawPacket packet = new RawPacket.RawPacket();
 
             packet.Add(new RawPacket.Property(0, (int)command));
             packet.Add(new RawPacket.Property(1, swid));
@@ -1025,14 +1025,14 @@ namespace Pridelio.Licensing
             {
                 // The License object goes to the client only on success; failures pass null and
                 // omit property 4.
-                byte[] data = ObjectSerializer.ToBytes(license);
+                byte[] data = BinarySerialization.Serialize(license);
 
                 packet.Add(new RawPacket.Property(4, data, 0, data.Length));
             }
 
             if (core != null)
             {
-                byte[] data = core as byte[] ?? ObjectSerializer.ToBytes(core);
+                byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
                 packet.Add(new RawPacket.Property(5, data, 0, data.Length));
             }
 
