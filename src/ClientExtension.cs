@@ -79,8 +79,8 @@ namespace Pridelio.Licensing
                             tokens = tokens[1].Split(new char[] { '/' });
                             if (tokens.Length == 2)
                             {
-                                sr.TotalLicenseCount = int.Parse(tokens[0]);
-                                sr.AvailableLicenseCount = int.Parse(tokens[1]);
+                                sr.AvailableLicenseCount = int.Parse(tokens[0]);
+                                sr.TotalLicenseCount = int.Parse(tokens[1]);
 
                                 list.Add(sr);
                             }

@@ -742,7 +742,7 @@ namespace Pridelio.Licensing
                         usedLicenses += mLicenses[licenseKey];
                     }
                 }
-                res = swid + ":" + usedLicenses + ":" + allowedUsers;
+                res = swid + Constants.SwidLicenseCountSeparator + usedLicenses + Constants.SwidLicenseAvailCountSeparator + allowedUsers;
             }
 
             RawPacket.RawPacket res1 = new RawPacket.RawPacket();
@@ -943,7 +943,7 @@ namespace Pridelio.Licensing
         }
 
         /// <summary>
-        /// Lists every pooled SWID as "swid:remaining:allowed" plus a separator, with a trial
+        /// Lists every pooled SWID as "swid=remaining/allowed" plus '|', with a trial
         /// marker holding the expiry date after the SWID for trial licenses.
         /// </summary>
         private void SendSWIDs(IClient client, object core)
@@ -974,8 +974,8 @@ namespace Pridelio.Licensing
                         {
                             response += StringLookup.Get(303988209).Replace(StringLookup.Get(303985935), mSWIDToLicenseObject[swid].ExpirationDate.ToString());
                         }
-                        response += ":" + usedLicenses.ToString() + 
-                            ":" + allowedUsers.ToString() + StringLookup.Get(303985911);
+                        response += Constants.SwidLicenseCountSeparator + usedLicenses.ToString() + 
+                            Constants.SwidLicenseAvailCountSeparator + allowedUsers.ToString() + Constants.SwidStringSeparator;
                     }
                 }
                 
