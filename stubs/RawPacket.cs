@@ -107,7 +107,14 @@ namespace RawPacket
 
         public uint DataLen
         {
-            get { return (uint)Data.Length; }
+            get
+            {
+                // Each property takes its type and length (4 bytes each) and its value's bytes.
+                uint length = 0;
+                foreach (Property p in _properties)
+                    length += 8 + (uint)p.Data.Length;
+                return length;
+            }
         }
     }
 }
