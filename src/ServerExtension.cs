@@ -535,7 +535,7 @@ namespace Pridelio.Licensing
 
             RawPacket.Property prop;
             
-            prop = packet.GetType(0); // Get the Command type.
+            prop = packet.GetType((int)PacketVar.Command); // Get the Command type.
             // A packet without a command is ignored without any reply.
             if (prop == null) { return; } // Something is wrong...
            
@@ -546,7 +546,7 @@ namespace Pridelio.Licensing
 
             object obj = null;
 
-            prop = packet.GetType(5); // Get the user data embeded in the packet, it is returned to the client as is.
+            prop = packet.GetType((int)PacketVar.Tag); // Get the user data embeded in the packet, it is returned to the client as is.
             if (prop != null)
             {
                 obj = prop.Data;
@@ -572,7 +572,7 @@ namespace Pridelio.Licensing
                     
                     // Get the SWID (e.g. it tells the license management which licenses
                     // the client wants to know the status of.
-                    prop = packet.GetType(1);
+                    prop = packet.GetType((int)PacketVar.SWID);
                     // Requests without a SWID are dropped without a reply, here and for Aquire and
                     // Release.
                     if (prop == null) { break; }
@@ -594,7 +594,7 @@ namespace Pridelio.Licensing
                     
                     // Get the SWID (e.g. it tells the license management which licenses
                     // the client wants to aquire.
-                    prop = packet.GetType(1);
+                    prop = packet.GetType((int)PacketVar.SWID);
                     if (prop == null) { break; }
                     swid = prop.ValueString;
 
@@ -606,7 +606,7 @@ namespace Pridelio.Licensing
                  * (implicitly) the license so other licenses may aquire it.
                  */
                 case Command.Release:
-                    prop = packet.GetType(1);
+                    prop = packet.GetType((int)PacketVar.SWID);
                     if (prop == null) { break; }
                     swid = prop.ValueString;
 
@@ -746,16 +746,15 @@ namespace Pridelio.Licensing
             }
 
             RawPacket.RawPacket res1 = new RawPacket.RawPacket();
-            // Property 0 is set to 3, which is Command.QueryLicenseCount in the enum's order.
-            res1.Add(new RawPacket.Property(0, 3));
-            res1.Add(new RawPacket.Property(2, res));
+            res1.Add(new RawPacket.Property((int)PacketVar.Command, (int)Command.QueryLicenseCount));
+            res1.Add(new RawPacket.Property((int)PacketVar.SWIDs, res));
 
             if (obj != null)
             {
                 // Byte arrays are sent as they are; any other object is serialised first.
                 byte[] data = obj as byte[] ?? BinarySerialization.Serialize(obj);
 
-                res1.Add(new RawPacket.Property(5, data, 0, data.Length));
+                res1.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
 
             // Send the result back to the client...
@@ -986,14 +985,14 @@ namespace Pridelio.Licensing
             RawPacket.RawPacket p = new RawPacket.RawPacket();
             // The reply carries the text in property 2 instead of the SWID property that
             // SendResult uses.
-            p.Add(new RawPacket.Property(0, (int)Command.ListSWIDs));
-            p.Add(new RawPacket.Property(2, response));
+            p.Add(new RawPacket.Property((int)PacketVar.Command, (int)Command.ListSWIDs));
+            p.Add(new RawPacket.Property((int)PacketVar.SWIDs, response));
             
             if (core != null)
             {
                 byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
 
-                p.Add(new RawPacket.Property(5, data, 0, data.Length));
+                p.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
             // Send the result back to the client...
             mInterface.SendData(client.UniqueId, p.Data, (int)p.DataLen);
@@ -1016,9 +1015,9 @@ namespace Pridelio.Licensing
         {
             RawPacket.RawPacket packet = new RawPacket.RawPacket();
 
-            packet.Add(new RawPacket.Property(0, (int)command));
-            packet.Add(new RawPacket.Property(1, swid));
-            packet.Add(new RawPacket.Property(3, (int)result));
+            packet.Add(new RawPacket.Property((int)PacketVar.Command, (int)command));
+            packet.Add(new RawPacket.Property((int)PacketVar.SWID, swid));
+            packet.Add(new RawPacket.Property((int)PacketVar.Result, (int)result));
 
             // Add the License object if required.
             if (license != null)
@@ -1027,13 +1026,13 @@ namespace Pridelio.Licensing
                 // omit property 4.
                 byte[] data = BinarySerialization.Serialize(license);
 
-                packet.Add(new RawPacket.Property(4, data, 0, data.Length));
+                packet.Add(new RawPacket.Property((int)PacketVar.License, data, 0, data.Length));
             }
 
             if (core != null)
             {
                 byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
-                packet.Add(new RawPacket.Property(5, data, 0, data.Length));
+                packet.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
 
             mInterface.SendData(client.UniqueId, packet.Data, (int)packet.DataLen);
