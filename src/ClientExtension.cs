@@ -58,7 +58,7 @@ namespace Pridelio.Licensing
                     if (p == null)
                         return;
                     List<SwidResult> list = new List<SwidResult>();
-                    foreach (String s in p.ValueString.Split(new char[] { '|' }))
+                    foreach (String s in p.ValueString.Split(new char[] { ServerClientCommon.Constants.SwidStringSeparator }))
                     {
                         SWID = s;
                         sr = new SwidResult();
@@ -72,11 +72,11 @@ namespace Pridelio.Licensing
                             SWID = SWID.Substring(0, parseIndex - 2) + SWID.Substring(endIndx + 1, SWID.Length - endIndx - 1);
                         }
 
-                        tokens = SWID.Split(new char[] { '=' });
+                        tokens = SWID.Split(new char[] { ServerClientCommon.Constants.SwidLicenseCountSeparator });
                         if (tokens.Length == 2)
                         {
                             sr.SWID = tokens[0];
-                            tokens = tokens[1].Split(new char[] { '/' });
+                            tokens = tokens[1].Split(new char[] { ServerClientCommon.Constants.SwidLicenseAvailCountSeparator });
                             if (tokens.Length == 2)
                             {
                                 sr.AvailableLicenseCount = int.Parse(tokens[0]);
@@ -97,11 +97,11 @@ namespace Pridelio.Licensing
                     p = pkt.GetType((int)RawPacket.PktDefines.PktDefGenericType_SWIDList);
                     if (p == null)
                         return;
-                    values = p.ValueString.Split(new char[] { '=' });
+                    values = p.ValueString.Split(new char[] { ServerClientCommon.Constants.SwidLicenseCountSeparator });
                     if (values.Length != 2)
                         return;
                     newSWID = values[0];
-                    items = values[1].Split(new char[] { '/' });
+                    items = values[1].Split(new char[] { ServerClientCommon.Constants.SwidLicenseAvailCountSeparator });
                     if (items.Length != 2)
                         return;
                     try

@@ -979,7 +979,7 @@ namespace Pridelio.Licensing
                 }
                 
                 // Any '|' at either end of the list is removed.
-                response = response.Trim(new char[] { '|' });
+                response = response.Trim(new char[] { Constants.SwidStringSeparator });
             }
             
             RawPacket.RawPacket p = new RawPacket.RawPacket();
