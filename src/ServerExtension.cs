@@ -544,12 +544,12 @@ namespace Pridelio.Licensing
             Command command = (Command)prop.ValueInt;
             String swid;
 
-            object obj = null;
+            object tag = null;
 
             prop = packet.GetType((int)PacketVar.Tag); // Get the user data embeded in the packet, it is returned to the client as is.
             if (prop != null)
             {
-                obj = prop.Data;
+                tag = prop.Data;
             }
 
             switch (command)
@@ -560,7 +560,7 @@ namespace Pridelio.Licensing
                  */
 
                 case Command.ListSWIDs:
-                    SendSWIDs(client, obj);
+                    SendSWIDs(client, tag);
                     break;
                 
 
@@ -582,7 +582,7 @@ namespace Pridelio.Licensing
                     * The Client sends this request and we need to answer him the regarding
                     * SWID he's asking about.
                     */
-                    SendLicenseCount(client, swid, obj);
+                    SendLicenseCount(client, swid, tag);
                     break;
 
                 /*
@@ -598,7 +598,7 @@ namespace Pridelio.Licensing
                     if (prop == null) { break; }
                     swid = prop.ValueString;
 
-                    AquireClient(client, swid, obj);
+                    AquireClient(client, swid, tag);
                     break;
 
                 /*
@@ -611,7 +611,7 @@ namespace Pridelio.Licensing
                     swid = prop.ValueString;
 
                     // A single Release command always returns one seat.
-                    ReleaseClient(client, swid, 1, obj);
+                    ReleaseClient(client, swid, 1, tag);
                     break;
                     
                 /*
@@ -708,14 +708,14 @@ namespace Pridelio.Licensing
 
         // Sends the client the used and allowed license count of the
         // given SWID.
-        private void SendLicenseCount(IClient client, string swid, object obj)
+        private void SendLicenseCount(IClient client, string swid, object tag)
         {
             // Go over ALL the mLicenses entries...
             // prepear an int
             int allowedUsers = 0;
             int usedLicenses = 0;
 
-            string res = string.Empty;
+            string response = string.Empty;
             
             lock (mLicenses)
             {
@@ -742,26 +742,26 @@ namespace Pridelio.Licensing
                         usedLicenses += mLicenses[licenseKey];
                     }
                 }
-                res = swid + Constants.SwidLicenseCountSeparator + usedLicenses + Constants.SwidLicenseAvailCountSeparator + allowedUsers;
+                response = swid + Constants.SwidLicenseCountSeparator + usedLicenses + Constants.SwidLicenseAvailCountSeparator + allowedUsers;
             }
 
-            RawPacket.RawPacket res1 = new RawPacket.RawPacket();
-            res1.Add(new RawPacket.Property((int)PacketVar.Command, (int)Command.QueryLicenseCount));
-            res1.Add(new RawPacket.Property((int)PacketVar.SWIDs, res));
+            RawPacket.RawPacket packet = new RawPacket.RawPacket();
+            packet.Add(new RawPacket.Property((int)PacketVar.Command, (int)Command.QueryLicenseCount));
+            packet.Add(new RawPacket.Property((int)PacketVar.SWIDs, response));
 
-            if (obj != null)
+            if (tag != null)
             {
                 // Byte arrays are sent as they are; any other object is serialised first.
-                byte[] data = obj as byte[] ?? BinarySerialization.Serialize(obj);
+                byte[] data = tag as byte[] ?? BinarySerialization.Serialize(tag);
 
-                res1.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
+                packet.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
 
             // Send the result back to the client...
-            mInterface.SendData(client.UniqueId, res1.Data, (int)res1.DataLen);
+            mInterface.SendData(client.UniqueId, packet.Data, (int)packet.DataLen);
         }
 
-        private void AquireClient(IClient client, string swid, object core)
+        private void AquireClient(IClient client, string swid, object tag)
         {
             // Like RefCount we check if there's such a license, if yes, we lower
             // it's value by one, else we do not go it on, and build a AquireReult
@@ -773,7 +773,7 @@ namespace Pridelio.Licensing
                 if (!IsOurSWID(swid))
                 {
                     Logger.LoggerClient.Log.LogInformation(this.GetType(), "AQUIRE:\t" + client.ToString() + "\tSWID=" + swid + "NOT FOUND");
-                    SendResult(client, swid, null, Command.Aquire, Result.NoSuchLicense, core);
+                    SendResult(client, swid, null, Command.Aquire, Result.NoSuchLicense, tag);
                     return;
                 }
        
@@ -788,7 +788,7 @@ namespace Pridelio.Licensing
                         AlterLicenseCount(client, swid, 1);
                         Logger.LoggerClient.Log.LogInformation(this.GetType(), "AQUIRE:\t" + client.ToString() + ":SWID=" + swid + " succ. aquired rem:" + mLicenses[swid]);
                         SendResult(client, swid, mSWIDToLicenseObject[swid], 
-                                    Command.Aquire, Result.Success, core);
+                                    Command.Aquire, Result.Success, tag);
                     }
                     else if (mLicenses[swid] == -1) // Unlimited licenses for that
                     {                                     // software
@@ -796,19 +796,19 @@ namespace Pridelio.Licensing
                         AlterLicenseCount(client, swid, 1);
                         Logger.LoggerClient.Log.LogInformation(this.GetType(), "AQUIRE:\t" + client.ToString() + ":SWID=" + swid + " Aquired UNLIMITED");
                         SendResult(client, swid, mSWIDToLicenseObject[swid],
-                                    Command.Aquire, Result.Success, core);
+                                    Command.Aquire, Result.Success, tag);
                     }
                     else
                     {
                         Logger.LoggerClient.Log.LogInformation(this.GetType(), "AQUIRE:\t" + client.ToString() + ":SWID=" + swid + " records(0)");
-                        SendResult(client, swid, null, Command.Aquire, Result.OutOfLicenses, core);
+                        SendResult(client, swid, null, Command.Aquire, Result.OutOfLicenses, tag);
                     }
                 }
                 else
                 {
                     // A supported product that has no license in the current pool.
                     Logger.LoggerClient.Log.LogInformation(this.GetType(), "AQUIRE:\t" + client.ToString() + ":SWID=" + swid + " does not exist");
-                    SendResult(client, swid, null, Command.Aquire, Result.NoSuchLicense, core);
+                    SendResult(client, swid, null, Command.Aquire, Result.NoSuchLicense, tag);
                 }
             }
         }       
@@ -836,7 +836,7 @@ namespace Pridelio.Licensing
                 // Release the licenses
                 foreach (KeyValuePair<string, int> pair in swidLicsPairs)
                 {
-                    //  client, swid, count, obj
+                    //  client, swid, count, tag
                     ReleaseClient(client, pair.Key, pair.Value, null);
                 }
            }
@@ -851,8 +851,8 @@ namespace Pridelio.Licensing
         /// <param name="client">The client that wishes to release the license.</param>
         /// <param name="swid">The SWID whose license is to be released.</param>
         /// <param name="count">The number of licenses to release.</param>
-        /// <param name="obj">User application specific data to be returned back.</param>
-        private void ReleaseClient(IClient client, string swid, int count, object obj)
+        /// <param name="tag">User application specific data to be returned back.</param>
+        private void ReleaseClient(IClient client, string swid, int count, object tag)
         {
             lock (mLicenses)
             {
@@ -893,7 +893,7 @@ namespace Pridelio.Licensing
                             for(int i=0; i < releaseActualLicenseCount; i++)
                             {
                                 SendResult(client, swid, 
-                                            mSWIDToLicenseObject[swid], Command.Release, Result.Success, obj);
+                                            mSWIDToLicenseObject[swid], Command.Release, Result.Success, tag);
                             }
                             
                         }
@@ -905,7 +905,7 @@ namespace Pridelio.Licensing
                                 "RELEASE:\t" + client.ToString() +
                                 ":SWID=" + swid + StringLookup.Get(303986044));
                             // The user has gone wrong
-                            SendResult(client, swid, null, Command.Release, Result.Fail, obj);
+                            SendResult(client, swid, null, Command.Release, Result.Fail, tag);
                         }
                     }
                     else
@@ -913,7 +913,7 @@ namespace Pridelio.Licensing
                         Logger.LoggerClient.Log.LogInformation(this.GetType(),
                             "RELEASE:\t" + client.ToString() +
                             ":SWID=" + swid + " not found in Clients and Licenses. ERROR");
-                        SendResult(client, swid, null, Command.Release, Result.Fail, obj);
+                        SendResult(client, swid, null, Command.Release, Result.Fail, tag);
                     }
                 }
                 else
@@ -921,7 +921,7 @@ namespace Pridelio.Licensing
                     Logger.LoggerClient.Log.LogInformation(this.GetType(),
                             "RELEASE:\t" + client.ToString() +
                             ":SWID=" + swid + " not found in StandardSWIDs. ERROR");
-                    SendResult(client, swid, null, Command.Release, Result.NoSuchLicense, obj);
+                    SendResult(client, swid, null, Command.Release, Result.NoSuchLicense, tag);
                 }
             } 
         } 
@@ -945,7 +945,7 @@ namespace Pridelio.Licensing
         /// Lists every pooled SWID as "swid=remaining/allowed" plus '|', with a trial
         /// marker holding the expiry date after the SWID for trial licenses.
         /// </summary>
-        private void SendSWIDs(IClient client, object core)
+        private void SendSWIDs(IClient client, object tag)
         {            
             // build results array of all known licenses
             string response = string.Empty;
@@ -988,9 +988,9 @@ namespace Pridelio.Licensing
             p.Add(new RawPacket.Property((int)PacketVar.Command, (int)Command.ListSWIDs));
             p.Add(new RawPacket.Property((int)PacketVar.SWIDs, response));
             
-            if (core != null)
+            if (tag != null)
             {
-                byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
+                byte[] data = tag as byte[] ?? BinarySerialization.Serialize(tag);
 
                 p.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
@@ -1009,9 +1009,9 @@ namespace Pridelio.Licensing
         /// <param name="license">The License object that the client will part (successfull).</param>
         /// <param name="command">The command that originaly launched this reply.</param>
         /// <param name="result">If command was successfull...</param>
-        /// <param name="core">The user object originaly sent with the command.</param>
+        /// <param name="tag">The user object originaly sent with the command.</param>
         private void SendResult(IClient client, string swid, License license,
-            Command command, Result result, object core)
+            Command command, Result result, object tag)
         {
             RawPacket.RawPacket packet = new RawPacket.RawPacket();
 
@@ -1029,9 +1029,9 @@ namespace Pridelio.Licensing
                 packet.Add(new RawPacket.Property((int)PacketVar.License, data, 0, data.Length));
             }
 
-            if (core != null)
+            if (tag != null)
             {
-                byte[] data = core as byte[] ?? BinarySerialization.Serialize(core);
+                byte[] data = tag as byte[] ?? BinarySerialization.Serialize(tag);
                 packet.Add(new RawPacket.Property((int)PacketVar.Tag, data, 0, data.Length));
             }
 
