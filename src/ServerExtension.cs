@@ -92,10 +92,10 @@ namespace Pridelio.Licensing
         private bool IsSLGraderServer()
         {
             // A missing value reads as 0, so grader mode is on only when the value is exactly 1.
-            Microsoft.Win32.RegistryKey key = Registry.LocalMachine.OpenSubKey(CMCCommonDefs.GetStudyRegistryRoot(), false);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(CMCCommonDefs.GetStudyRegistryRoot(), false);
             int slGraderMode = (int)key.GetValue(StringLookup.Get(303988329), 0);
             key.Close();
-            return (1 == slGraderMode) ? true : false;
+            return 1 == slGraderMode;
         }
 
         /// <summary>
@@ -719,9 +719,6 @@ namespace Pridelio.Licensing
             
             lock (mLicenses)
             {
-                allowedUsers = 0;
-                usedLicenses = 0;
-
                 // Iterata over all the licenses in the mLicenses, if there' a match
                 // to client's SWID then we sum the licneses. This procedure must
                 // be O(n) and this is fine.
